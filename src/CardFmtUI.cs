@@ -165,7 +165,7 @@ namespace CardFormatter
                 // Drive names arrive as "E:\"; stripping the backslash leaves "E:", the form
                 // format.com and the later raw access steps take.
                 string dstrip = drive.Replace(@"\", "");
-                int index = DriveCombo.Items.Add(dstrip);
+                DriveCombo.Items.Add(dstrip);
 
             }
 
